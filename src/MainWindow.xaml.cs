@@ -655,13 +655,13 @@ public partial class MainWindow : Window
         {
             db.AddAlert(device.Id, "Recovery", $"{device.Name} recovered from {confirmedPrevious}.");
             tray.Notify($"{device.Name} recovered", "Status is Healthy.", false);
-            _ = SendEmailAlertSafeAsync($"WelraLin Recovery — {device.Name}", $"{device.Name} recovered.\\r\\nCurrent status: Healthy", true);
+            _ = SendEmailAlertSafeAsync($"WelraLin Recovery — {device.Name}", $"{device.Name} recovered.\r\nCurrent status: Healthy", true);
         }
         else
         {
             db.AddAlert(device.Id, current, $"{device.Name} confirmed {current} after 3 failed checks.");
             tray.Notify($"{device.Name}: {current}", "Confirmed after 3 consecutive failed checks.", true);
-            _ = SendEmailAlertSafeAsync($"WelraLin Alert — {device.Name}: {current}", $"Device: {device.Name}\\r\\nHost: {device.Host}\\r\\nCurrent status: {current}\\r\\nConfirmed after 3 failed checks.", false);
+            _ = SendEmailAlertSafeAsync($"WelraLin Alert — {device.Name}: {current}", $"Device: {device.Name}\r\nHost: {device.Host}\r\nCurrent status: {current}\r\nConfirmed after 3 failed checks.", false);
         }
     }
 
@@ -678,12 +678,12 @@ public partial class MainWindow : Window
         if (recovered)
         {
             tray.Notify($"{website.Name} recovered", $"Website is responding again (HTTP {website.HttpStatus}).", false);
-            _ = SendEmailAlertSafeAsync($"WelraLin Recovery — {website.Name}", $"Website: {website.Name}\\r\\nURL: {website.Url}\\r\\nStatus: {current}\\r\\nHTTP: {website.HttpStatus}", true);
+            _ = SendEmailAlertSafeAsync($"WelraLin Recovery — {website.Name}", $"Website: {website.Name}\r\nURL: {website.Url}\r\nStatus: {current}\r\nHTTP: {website.HttpStatus}", true);
         }
         else
         {
             tray.Notify($"{website.Name}: {current}", "Confirmed after 3 consecutive failed checks.", true);
-            _ = SendEmailAlertSafeAsync($"WelraLin Alert — {website.Name}: {current}", $"Website: {website.Name}\\r\\nURL: {website.Url}\\r\\nCurrent status: {current}\\r\\nHTTP: {website.HttpStatus}\\r\\nConfirmed after 3 failed checks.", false);
+            _ = SendEmailAlertSafeAsync($"WelraLin Alert — {website.Name}: {current}", $"Website: {website.Name}\r\nURL: {website.Url}\r\nCurrent status: {current}\r\nHTTP: {website.HttpStatus}\r\nConfirmed after 3 failed checks.", false);
         }
     }
 

@@ -60,7 +60,7 @@ using var cmd2=c.CreateCommand();cmd2.Transaction=tx;cmd2.CommandText="DELETE FR
  /// <summary>
  /// With no checks, ExecuteScalar returns null, which gives "--".
  /// </summary>
- public string GetLatestCheckStatus(string monitorType,long monitorId){using var c=new SqliteConnection(cs);c.Open();using var cmd=c.CreateCommand();cmd.CommandText="SELECT Status FROM MonitorChecks WHERE MonitorType=$t AND MonitorId=$i ORDER BY CheckedAt DESC LIMIT 1";cmd.Parameters.AddWithValue("$t",monitorType);cmd.Parameters.AddWithValue("$i",monitorId);return Convert.ToString(cmd.ExecuteScalar())??"--";}
+ public string GetLatestCheckStatus(string monitorType,long monitorId){using var c=new SqliteConnection(cs);c.Open();using var cmd=c.CreateCommand();cmd.CommandText="SELECT Status FROM MonitorChecks WHERE MonitorType=$t AND MonitorId=$i ORDER BY CheckedAt DESC LIMIT 1";cmd.Parameters.AddWithValue("$t",monitorType);cmd.Parameters.AddWithValue("$i",monitorId);return cmd.ExecuteScalar() as string??"--";}
  /// <summary>
  /// Incidents are counted on each transition from an available status (healthy or warning,
  /// case-insensitive) to any other status, or on a failed first check. The window runs over all raw

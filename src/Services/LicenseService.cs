@@ -6,8 +6,6 @@ using System.Text.Json;
 
 namespace WelraLin.Services;
 
-public enum LicenseTier { Free, Standard, Pro, Business }
-
 public sealed class LicensePayload
 {
     public string LicenseId { get; set; } = "";
