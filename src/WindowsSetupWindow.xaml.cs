@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using WelraLin.Services;
 
 namespace WelraLin;
 
@@ -36,7 +37,7 @@ public partial class WindowsSetupWindow : Window
         catch (Exception ex)
         {
             // The clipboard can be held by another program for a moment.
-            Services.AppLogger.Error(ex);
+            AppLogger.Error(ex);
             MessageBox.Show("Could not copy the commands: " + ex.Message, "WelraLin");
         }
     }
