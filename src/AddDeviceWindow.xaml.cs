@@ -103,7 +103,7 @@ public partial class AddDeviceWindow : Window
     {
         // SelectionChanged fires during InitializeComponent, before the named controls below
         // exist, so early calls are ignored.
-        if (!IsLoaded) return;
+        if (PortPanel is null || ServiceLabel is null) return;
         PortPanel.Visibility = Type == "Linux"
             ? Visibility.Visible : Visibility.Collapsed;
         ServiceLabel.Text = Type == "Linux"
@@ -167,7 +167,7 @@ public partial class AddDeviceWindow : Window
 
         // Windows devices always get 22 because their port box is hidden and not read.
         int port = 22;
-        if (Type == "Linux" && !int.TryParse(PortBox.Text, out port))
+        if (Type == "Linux" && (!int.TryParse(PortBox.Text, out port) || port is < 1 or > 65535))
         {
             MessageBox.Show("Invalid SSH port.");
             return;
@@ -176,7 +176,7 @@ public partial class AddDeviceWindow : Window
         // A blank TCP box stays 0, which means no check.
         int tcpPort = 0;
         if (!string.IsNullOrWhiteSpace(TcpPortBox.Text) &&
-            !int.TryParse(TcpPortBox.Text, out tcpPort))
+            (!int.TryParse(TcpPortBox.Text, out tcpPort) || tcpPort is < 1 or > 65535))
         {
             MessageBox.Show("Invalid TCP port.");
             return;

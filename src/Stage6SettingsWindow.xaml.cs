@@ -29,11 +29,11 @@ public partial class Stage6SettingsWindow : Window
 
     /// <summary>
     /// A new settings object each time, because SendTestAsync writes the typed password into the
-    /// one it is given. Returns null after telling the user when the port does not parse.
+    /// one it is given. Returns null after telling the user when the port is not 1-65535.
     /// </summary>
     private EmailAlertSettings? ReadEmailSettings()
     {
-        if (!int.TryParse(SmtpPortBox.Text, out int port))
+        if (!int.TryParse(SmtpPortBox.Text, out int port) || port is < 1 or > 65535)
         {
             MessageBox.Show("Invalid SMTP port.");
             return null;

@@ -61,6 +61,16 @@ public class EmailAlertServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task SendTest_WithSslRefusesAServerThatOffersNoStartTls()
+    {
+        var settings = Settings();
+        settings.UseSsl = true;
+
+        await Assert.ThrowsAsync<NotSupportedException>(() => EmailAlertService.SendTestAsync(settings, ""));
+        Assert.Equal(0, server.ReceivedEmailCount);
+    }
+
+    [Fact]
     public void Save_StoresANewPasswordEncryptedAndKeepsItWhenBlank()
     {
         EmailAlertService.Save(Settings(), "smtp secret");

@@ -37,7 +37,7 @@ public static class DeviceCsvService
         // Seeded with existing devices so imported rows that match a device already present, or an
         // earlier row in the same file, are rejected. Matching ignores case.
         var keys = new HashSet<string>(existing.Select(Key), StringComparer.OrdinalIgnoreCase);
-        using var parser = new TextFieldParser(path, Encoding.UTF8) { TextFieldType = FieldType.Delimited, HasFieldsEnclosedInQuotes = true };
+        using var parser = new TextFieldParser(path, Encoding.UTF8) { TextFieldType = FieldType.Delimited, HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = false };
         parser.SetDelimiters(",");
         string[]? header;
         try { header = parser.ReadFields(); } catch (MalformedLineException ex) { return (devices, new List<string> { "Invalid header: " + ex.Message }); }
@@ -58,9 +58,10 @@ public static class DeviceCsvService
             // A malformed line is reported and skipped; the rest of the file is still read.
             try { fields = parser.ReadFields() ?? Array.Empty<string>(); } catch (MalformedLineException ex) { errors.Add($"Row {row}: {ex.Message}"); continue; }
             if (fields.All(string.IsNullOrWhiteSpace)) continue;
-            // A short row yields "" for missing trailing columns instead of throwing.
-            string Get(string name) => columns.TryGetValue(name, out var i) && i < fields.Length ? fields[i].Trim() : "";
-            var name = Get("Name"); var type = Get("Type"); var host = Get("Host"); var user = Get("Username"); var pass = Get("Password");
+            // A short row yields "" for missing trailing columns instead of throwing. The password is
+            // taken untrimmed, as typed.
+            string Get(string name, bool trim = true) => columns.TryGetValue(name, out var i) && i < fields.Length ? trim ? fields[i].Trim() : fields[i] : "";
+            var name = Get("Name"); var type = Get("Type"); var host = Get("Host"); var user = Get("Username"); var pass = Get("Password", false);
             // The password is checked with IsNullOrEmpty, not IsNullOrWhiteSpace, so a password of
             // spaces is allowed.
             if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(host) || string.IsNullOrWhiteSpace(user) || string.IsNullOrEmpty(pass)) { errors.Add($"Row {row}: name, host, username and password are required."); continue; }

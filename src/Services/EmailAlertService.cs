@@ -75,9 +75,9 @@ public static class EmailAlertService
         message.Subject = subject;
         message.Body = new TextPart("plain") { Text = body + $"\r\n\r\nSent by WelraLin at {DateTime.Now:dd MMM yyyy HH:mm:ss}." };
         using var client = new SmtpClient();
-        // UseSsl lets MailKit choose the TLS mode from the port, such as implicit TLS on 465 or
-        // STARTTLS when offered; off sends unencrypted.
-        var options = s.UseSsl ? SecureSocketOptions.Auto : SecureSocketOptions.None;
+        // UseSsl takes implicit TLS on 465 and requires STARTTLS on any other port, so a server
+        // that does not offer it is refused; off sends unencrypted.
+        var options = s.UseSsl ? s.SmtpPort == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls : SecureSocketOptions.None;
         await client.ConnectAsync(s.SmtpHost, s.SmtpPort, options);
         // Authentication only runs when a username is set; a server that needs no login can leave
         // it blank.

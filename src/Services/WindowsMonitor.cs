@@ -302,10 +302,9 @@ catch {
             return Failure("Auth Failed", "Windows authentication failed. Check the username and password (including COMPUTERNAME\\username for local accounts).");
         }
 
-        // "0x5" is a substring check, so it also matches any text containing 0x5, including longer
-        // hex codes.
-        if (ContainsAny(lower, "access is denied", "accessdenied", "access denied", "permissiondenied", "unauthorizedaccess", "0x80070005", "0x5",
-                            "not authorized", "insufficient privileges", "insufficient permissions"))
+        // "0x5" must stand alone, so longer hex codes that begin with it do not match.
+        if (ContainsAny(lower, "access is denied", "accessdenied", "access denied", "permissiondenied", "unauthorizedaccess", "0x80070005",
+                            "not authorized", "insufficient privileges", "insufficient permissions") || Regex.IsMatch(lower, @"\b0x5\b"))
         {
             return Failure("Access Denied", "The account was denied access. Check its WinRM permissions and access to system information; administrator rights may be required.");
         }
