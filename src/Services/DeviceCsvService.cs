@@ -60,7 +60,7 @@ public static class DeviceCsvService
             if (fields.All(string.IsNullOrWhiteSpace)) continue;
             // A short row yields "" for missing trailing columns instead of throwing. The password is
             // taken untrimmed, as typed.
-            string Get(string name, bool trim = true) => columns.TryGetValue(name, out var i) && i < fields.Length ? trim ? fields[i].Trim() : fields[i] : "";
+            string Get(string name, bool trim = true) => columns.TryGetValue(name, out var i) && i < fields.Length ? (trim ? fields[i].Trim() : fields[i]) : "";
             var name = Get("Name"); var type = Get("Type"); var host = Get("Host"); var user = Get("Username"); var pass = Get("Password", false);
             // The password is checked with IsNullOrEmpty, not IsNullOrWhiteSpace, so a password of
             // spaces is allowed.

@@ -77,7 +77,7 @@ public static class EmailAlertService
         using var client = new SmtpClient();
         // UseSsl takes implicit TLS on 465 and requires STARTTLS on any other port, so a server
         // that does not offer it is refused; off sends unencrypted.
-        var options = s.UseSsl ? s.SmtpPort == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls : SecureSocketOptions.None;
+        var options = s.UseSsl ? (s.SmtpPort == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls) : SecureSocketOptions.None;
         await client.ConnectAsync(s.SmtpHost, s.SmtpPort, options);
         // Authentication only runs when a username is set; a server that needs no login can leave
         // it blank.
