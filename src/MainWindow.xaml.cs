@@ -454,7 +454,7 @@ public partial class MainWindow : Window
 
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
-        var window = new Stage6SettingsWindow { Owner = this };
+        var window = new SettingsWindow { Owner = this };
         window.ShowDialog();
         UpdateLicenseDisplay();
     }

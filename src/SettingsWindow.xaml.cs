@@ -3,14 +3,14 @@ using WelraLin.Services;
 
 namespace WelraLin;
 
-public partial class Stage6SettingsWindow : Window
+public partial class SettingsWindow : Window
 {
     /// <summary>
     /// Holds the stored encrypted password, which a blank password box keeps.
     /// </summary>
     private readonly EmailAlertSettings loaded = EmailAlertService.Load();
 
-    public Stage6SettingsWindow()
+    public SettingsWindow()
     {
         InitializeComponent();
         EnabledBox.IsChecked = loaded.Enabled;
