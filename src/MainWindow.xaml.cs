@@ -1024,11 +1024,11 @@ public partial class MainWindow : Window
             HighestCpuText.Text = HighestMemoryText.Text = HighestDiskText.Text = "Highest: --";
         }
 
-        UpdateModernProblemsCard();
+        UpdateProblemsCard();
         UpdateWebsiteHealthCard();
-        UpdateModernSslCard();
-        try { UpdateModernAlertsCard(db.GetRecentAlerts(5)); }
-        catch (Exception ex) { AppLogger.Error(ex); UpdateModernAlertsCard(new[] { "Recent alerts are temporarily unavailable." }); }
+        UpdateSslCard();
+        try { UpdateAlertsCard(db.GetRecentAlerts(5)); }
+        catch (Exception ex) { AppLogger.Error(ex); UpdateAlertsCard(new[] { "Recent alerts are temporarily unavailable." }); }
 
         MonitoringActivityText.Text = refreshing ? "Checking monitors..." : "Monitoring active";
         // The footer switches to "Last refresh" once any monitor has a LastCheck other than blank
@@ -1104,7 +1104,7 @@ public partial class MainWindow : Window
         WebsiteHealthFooterText.Text = $"{healthy} Healthy  •  {warning} Warning  •  {offline} Offline" + (pending > 0 ? $"  •  {pending} Pending" : "");
     }
 
-    private void UpdateModernProblemsCard()
+    private void UpdateProblemsCard()
     {
         ProblemsPanel.Children.Clear();
         // Devices are listed before websites and the list is capped at five rows. The count badge
@@ -1134,7 +1134,7 @@ public partial class MainWindow : Window
             ProblemsPanel.Children.Add(CreateEmptyRow("All clear", "All checked monitors are healthy.", "#2DD67B"));
     }
 
-    private void UpdateModernSslCard()
+    private void UpdateSslCard()
     {
         SslPanel.Children.Clear();
         var sslWebsites = Websites
@@ -1160,7 +1160,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void UpdateModernAlertsCard(IReadOnlyList<string> alerts)
+    private void UpdateAlertsCard(IReadOnlyList<string> alerts)
     {
         RecentAlertsPanel.Children.Clear();
         if (alerts.Count == 0)
