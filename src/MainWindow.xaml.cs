@@ -282,7 +282,7 @@ public partial class MainWindow : Window
     {
         var guide = MessageBox.Show(
             "Before importing, prepare a .csv file with these exact column names:\n\n" +
-            "Name,Type,Host,Port,Username,Password,ServiceName,TcpPort\n\n" +
+            DeviceCsvService.Header + "\n\n" +
             "Required: Name, Type, Host, Port, Username and Password.\n" +
             "Type: Linux or Windows. Port: 1–65535 (usually Linux 22, Windows 5985).\n" +
             "Optional: ServiceName and TcpPort (leave blank if unused).\n\n" +
